@@ -131,6 +131,8 @@ internal class Captura : Form
 	/// zoom 1.08 shows as 108.
 	/// </summary>
 	private int Porcento => (int)Math.Round(zoom * 100f);
+	/// <summary>Control.DeviceDpi does not exist in Mono's Windows Forms: the screen's DPI.</summary>
+	internal new int DeviceDpi { get { using var g = Graphics.FromHwnd(IntPtr.Zero); return (int)g.DpiX; } }
 	public Captura(Bitmap tela, Rectangle virtualTela, Ajustes ajustes)
 	{
 		GuardarAnterior();
@@ -911,7 +913,7 @@ internal class Captura : Form
 		if (o.Cima == null)
 		{
 			o.Cima = new Bitmap(trab.Width, trab.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-			o.Cima.SetResolution(trab.HorizontalResolution, trab.VerticalResolution);
+			if (trab.HorizontalResolution > 0) o.Cima.SetResolution(trab.HorizontalResolution, trab.VerticalResolution);
 		}
 		return o.Cima;
 	}
@@ -1492,7 +1494,8 @@ internal class Captura : Form
 						using (var g = Graphics.FromImage(camada))
 						{
 							// Runes are painted over the picture. Blocks replace the pixels, alpha
-							// included.
+							// included. The clip keeps Mono's SourceCopy (unbounded) inside r.
+							g.SetClip(r);
 							g.CompositingMode = aj.Borrar == EstiloBorrar.Runas ? CompositingMode.SourceOver : CompositingMode.SourceCopy;
 							PintarBorrao(g, r);
 						}
@@ -1927,7 +1930,7 @@ internal class Captura : Form
 	{
 		if (botoes.TryGetValue(Ferramenta.Embaralhar, out var b))
 		{
-			b.Icone = descriptografar ? Icone.Descriptografar : Icone.Embaralhar;
+			b.Icone = descriptografar ? Icone.Desembaralhar : Icone.Embaralhar;
 			dicas.SetToolTip(b, DicaEmbaralhar(descriptografar));
 			b.Invalidate();
 		}
@@ -2055,6 +2058,7 @@ internal class Captura : Form
 			using (img)
 			using (var g = Graphics.FromImage(camada))
 			{
+				g.SetClip(r);   // Mono's SourceCopy would clear the layer outside the snapshot
 				g.CompositingMode = CompositingMode.SourceCopy;
 				g.DrawImageUnscaled(img, r.Location);
 			}

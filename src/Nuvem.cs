@@ -120,4 +120,11 @@ namespace PrintDude
         public string Link;
         public string Apagou;
     }
+
+    public static class Nuvem
+    {
+        public static Task<Resultado> Enviar(Sessao sessao, byte[] dados, string tipo, int w, int h, string legenda) => throw new NotImplementedException();
+        public static Task<long> Total(Sessao sessao) => throw new NotImplementedException();
+        public static string NovoId(int n) => throw new NotImplementedException();
+    }
 }

@@ -29,7 +29,7 @@ internal class Atalhos : NativeWindow, IDisposable
     {
         this.acao = acao;
         // A bare NativeWindow handle gets WM_HOTKEY even when no form is visible.
-        CreateHandle(new CreateParams());   // janela sem forma, só pra ouvir WM_HOTKEY
+        CreateHandle(new CreateParams { Caption = "" });   // janela sem forma, só pra ouvir WM_HOTKEY
         // Se outro programa soltar a tecla, dentro de 15s o PrintDude volta a
         // tomar o atalho sozinho.
         tentar.Tick += (s, e) => { if (!pausado && Faltando()) { Registrar(); Mudou?.Invoke(); } };
@@ -131,6 +131,11 @@ internal class Atalhos : NativeWindow, IDisposable
     /// <summary>
     /// The timer is stopped first so it cannot register keys again after they are released.
     /// </summary>
-    public void Dispose() { tentar.Dispose(); Soltar(); DestroyHandle(); }
+    public void Dispose()
+    {
+        tentar.Dispose(); Soltar();
+        // Mono can't destroy a bare NativeWindow (it takes it for a control's); the handle is let go.
+        try { DestroyHandle(); } catch (InvalidCastException) { ReleaseHandle(); }
+    }
 }
 }
