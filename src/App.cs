@@ -395,7 +395,7 @@ internal class App : ApplicationContext
             {
                 if (acao == Acao.Copiar)
                 {
-                    Clipboard.SetImage(resultado);
+                    Clipboard.SetImage(new Bitmap(resultado)); // a copy: Mono keeps the bitmap it is given, and this one is disposed
                     Avisar("Imagem copiada", "É só colar (Ctrl+V).", importante: false);
                     return;
                 }
@@ -439,7 +439,7 @@ internal class App : ApplicationContext
                 {
                     if (pedido == Acao.Copiar)
                     {
-                        Clipboard.SetImage(im);
+                        Clipboard.SetImage(new Bitmap(im)); // a copy: Mono keeps the bitmap it is given
                         Avisar("Imagem copiada", "É só colar (Ctrl+V).", importante: false);
                     }
                     else if (pedido == Acao.Salvar)

@@ -9,12 +9,21 @@ using Xunit;
 // The tests share the X display, its key grabs and the stand-in servers: one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 namespace PrintDude.Tests
 {
     /// <summary>Roda o PrintDude.exe (com o Mono) numa casa (HOME) só dele, e olha as janelas no X.</summary>
     internal static class Ajuda
     {
         public static string Pasta => AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>The settings and session that the tests write go to a folder of their own.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void ConfigDosTestes() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NovaCasa());
 
         public static string NovaCasa()
         {
