@@ -121,10 +121,111 @@ namespace PrintDude
         public string Apagou;
     }
 
+    /// <summary>
+    /// As prints na nuvem: a imagem vai para o Storage (prints/{uid}/{id}), o registro para o
+    /// Firestore (coleção prints) e o link aponta para a página da print no site.
+    /// </summary>
     public static class Nuvem
     {
-        public static Task<Resultado> Enviar(Sessao sessao, byte[] dados, string tipo, int w, int h, string legenda) => throw new NotImplementedException();
-        public static Task<long> Total(Sessao sessao) => throw new NotImplementedException();
-        public static string NovoId(int n) => throw new NotImplementedException();
+        public static async Task<Resultado> Enviar(Sessao sessao, byte[] dados, string tipo, int w, int h, string legenda)
+        {
+            string token = await sessao.Token();
+            var prints = await Prints(sessao.Uid, token);
+            int limiteDia = sessao.Visitante ? Config.LimiteDiaVisitante : Config.LimiteDia;
+            var hoje = DateTime.Today.ToUniversalTime();
+            if (prints.Count(p => p.Criado >= hoje) >= limiteDia)
+                throw new ErroPD("limite", "Você chegou ao limite de " + limiteDia + " prints por dia. Amanhã dá para enviar de novo.");
+
+            string id = NovoId(22);
+            string caminho = "prints/" + sessao.Uid + "/" + id + (tipo == "image/png" ? ".png" : ".jpg");
+            var imagem = new ByteArrayContent(dados);
+            imagem.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(tipo);
+            await Pedir(HttpMethod.Post, Config.Storage + "?name=" + Uri.EscapeDataString(caminho), token, imagem);
+            var campos = new Dictionary<string, object>
+            {
+                ["dono"] = Valor("stringValue", sessao.Uid),
+                ["criado"] = Valor("timestampValue", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)),
+                ["tipo"] = Valor("stringValue", tipo),
+                ["largura"] = Valor("integerValue", w.ToString(CultureInfo.InvariantCulture)),
+                ["altura"] = Valor("integerValue", h.ToString(CultureInfo.InvariantCulture)),
+                ["tamanho"] = Valor("integerValue", dados.Length.ToString(CultureInfo.InvariantCulture)),
+                ["legenda"] = Valor("stringValue", legenda ?? ""),
+                ["visitante"] = Valor("booleanValue", sessao.Visitante),
+                ["caminho"] = Valor("stringValue", caminho),
+            };
+            await Pedir(HttpMethod.Post, Config.Firestore + "/prints?documentId=" + id, token,
+                new StringContent(Json.Escrever(new Dictionary<string, object> { ["fields"] = campos }), Encoding.UTF8, "application/json"));
+
+            var r = new Resultado { Id = id, Link = Config.SiteBase + "/printdude/p/" + id };
+            // A conta guarda até Config.Limite prints: passando disso, saem as mais antigas.
+            for (int i = 0; prints.Count + 1 - i > Config.Limite; i++)
+            {
+                await Pedir(HttpMethod.Delete, Config.Storage + "/" + Uri.EscapeDataString(prints[i].Caminho), token, null);
+                await Pedir(HttpMethod.Delete, Config.Firestore + "/prints/" + prints[i].Id, token, null);
+                r.Apagou = prints[i].Id;
+            }
+            return r;
+        }
+
+        public static async Task<long> Total(Sessao sessao) => (await Prints(sessao.Uid, await sessao.Token())).Count;
+
+        /// <summary>Um id aleatório de n letras que cabe numa URL (A-Z, a-z, 0-9, - e _).</summary>
+        public static string NovoId(int n)
+        {
+            const string letras = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789-_";
+            var b = new byte[n];
+            using (var sorteio = RandomNumberGenerator.Create()) sorteio.GetBytes(b);
+            // 64 letters, so the low 6 bits of each byte pick one with the same chance.
+            return new string(b.Select(x => letras[x & 63]).ToArray());
+        }
+
+        /// <summary>As prints do usuário, da mais antiga para a mais nova.</summary>
+        static async Task<List<(string Id, DateTime Criado, string Caminho)>> Prints(string uid, string token)
+        {
+            var consulta = new Dictionary<string, object>
+            {
+                ["from"] = new List<object> { new Dictionary<string, object> { ["collectionId"] = "prints" } },
+                ["where"] = new Dictionary<string, object>
+                {
+                    ["fieldFilter"] = new Dictionary<string, object>
+                    {
+                        ["field"] = new Dictionary<string, object> { ["fieldPath"] = "dono" },
+                        ["op"] = "EQUAL",
+                        ["value"] = Valor("stringValue", uid),
+                    },
+                },
+                ["orderBy"] = new List<object> { new Dictionary<string, object>
+                {
+                    ["field"] = new Dictionary<string, object> { ["fieldPath"] = "criado" }, ["direction"] = "ASCENDING",
+                } },
+            };
+            string txt = await Pedir(HttpMethod.Post, Config.Firestore + ":runQuery", token,
+                new StringContent(Json.Escrever(new Dictionary<string, object> { ["structuredQuery"] = consulta }), Encoding.UTF8, "application/json"));
+            var lista = new List<(string, DateTime, string)>();
+            foreach (var item in Json.Ler(txt) as List<object> ?? new List<object>())
+            {
+                var doc = Json.Obj(Json.Pega(Json.Obj(item), "document"));
+                string nome = Json.Txt(doc, "name");
+                if (nome == null) continue;   // a result with only readTime: no prints
+                var campos = Json.Obj(Json.Pega(doc, "fields"));
+                var criado = DateTime.Parse(Json.Txt(Json.Obj(Json.Pega(campos, "criado")), "timestampValue"),
+                    CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+                lista.Add((nome.Substring(nome.LastIndexOf('/') + 1), criado, Json.Txt(Json.Obj(Json.Pega(campos, "caminho")), "stringValue")));
+            }
+            return lista;
+        }
+
+        static Dictionary<string, object> Valor(string tipo, object v) => new Dictionary<string, object> { [tipo] = v };
+
+        static async Task<string> Pedir(HttpMethod metodo, string url, string token, HttpContent corpo)
+        {
+            var pedido = new HttpRequestMessage(metodo, url) { Content = corpo };
+            pedido.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            var resp = await Sessao.Http.SendAsync(pedido);
+            string txt = await resp.Content.ReadAsStringAsync();
+            if (!resp.IsSuccessStatusCode)
+                throw new ErroPD("rede", "A nuvem recusou o pedido (" + (int)resp.StatusCode + ")");
+            return txt;
+        }
     }
 }

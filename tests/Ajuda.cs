@@ -23,7 +23,29 @@ namespace PrintDude.Tests
 
         /// <summary>The settings and session that the tests write go to a folder of their own.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void ConfigDosTestes() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NovaCasa());
+        internal static void ConfigDosTestes()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NovaCasa());
+            Environment.SetEnvironmentVariable("PRINTDUDE_EMU", "1");
+            Environment.SetEnvironmentVariable("PRINTDUDE_SITE", "http://127.0.0.1:8787");
+            Environment.SetEnvironmentVariable("PRINTDUDE_ABRIR", "0");
+        }
+
+        static bool servicos;
+
+        /// <summary>The Auth emulator and the stand-in server (stubs/servicos.sh starts what is down).</summary>
+        public static void Servicos()
+        {
+            if (servicos) return;
+            var script = Path.GetFullPath(Path.Combine(Pasta, "..", "..", "..", "..", "stubs", "servicos.sh"));
+            var psi = new ProcessStartInfo("bash", "\"" + script + "\"") { UseShellExecute = false };
+            using (var p = Process.Start(psi)!)
+            {
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, "stubs/servicos.sh não subiu os serviços");
+            }
+            servicos = true;
+        }
 
         public static string NovaCasa()
         {
