@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -655,6 +656,16 @@ internal class App : ApplicationContext
         icone.Visible = false;
         atalhos.Dispose();
         ExitThread();
+    }
+
+    // Windows disposes the thread's windows on ExitThread. Mono leaves an open dialog running and
+    // quits only from the outer loop, so the windows close first and the exit comes a moment later.
+    protected override void ExitThreadCore()
+    {
+        foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+        var depois = new System.Windows.Forms.Timer { Interval = 100 };
+        depois.Tick += (_, _) => { depois.Dispose(); base.ExitThreadCore(); };
+        depois.Start();
     }
 
     private static ToolStripMenuItem Item(ContextMenuStrip menu, string texto, EventHandler ao)

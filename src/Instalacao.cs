@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace PrintDude
 {
@@ -19,6 +21,21 @@ namespace PrintDude
             Path.GetFullPath(Path.GetDirectoryName(Application.ExecutablePath)).TrimEnd(Path.DirectorySeparatorChar),
             Path.GetFullPath(Pasta).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
 
-        public static void Desinstalar() => throw new NotImplementedException();
+        /// <summary>
+        /// Tira o PrintDude do "Abrir junto com o Windows" e apaga a pasta do programa. As prints
+        /// (Imagens\PrintDude e a nuvem) ficam.
+        /// </summary>
+        public static void Desinstalar()
+        {
+            using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+                k?.DeleteValue("PrintDude", throwOnMissingValue: false);
+            try { Directory.Delete(Pasta, true); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                // Windows doesn't delete the exe that is running: a cmd waits for it to close.
+                Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 4 127.0.0.1 >nul & rmdir /s /q \"" + Pasta + "\"")
+                    { CreateNoWindow = true, UseShellExecute = false });
+            }
+        }
     }
 }

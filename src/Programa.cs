@@ -32,13 +32,25 @@ namespace PrintDude
                 sair.Set();
                 return 0;
             }
-            using var sinal = new EventWaitHandle(false, EventResetMode.AutoReset, nome + ".sinal", out bool primeiro);
-            if (!primeiro)
+            bool atualizado = Array.IndexOf(args, "--atualizado") >= 0, primeiro;
+            EventWaitHandle sinal;
+            // The updated copy starts while the old one is still closing: it waits up to 10 s for it.
+            for (int i = 0; ; i++)
             {
-                sinal.Set();
-                return 0;
+                sinal = new EventWaitHandle(false, EventResetMode.AutoReset, nome + ".sinal", out primeiro);
+                if (primeiro || !atualizado || i == 40) break;
+                sinal.Dispose();
+                Thread.Sleep(250);
             }
-            Application.Run(new App(sinal, sair, Array.IndexOf(args, "--bandeja") >= 0, Array.IndexOf(args, "--atualizado") >= 0));
+            using (sinal)
+            {
+                if (!primeiro)
+                {
+                    sinal.Set();
+                    return 0;
+                }
+                Application.Run(new App(sinal, sair, Array.IndexOf(args, "--bandeja") >= 0, atualizado));
+            }
             return 0;
         }
     }

@@ -26,10 +26,17 @@ namespace PrintDude.Tests
         internal static void ConfigDosTestes()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NovaCasa());
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", NovaCasa());
             Environment.SetEnvironmentVariable("PRINTDUDE_EMU", "1");
             Environment.SetEnvironmentVariable("PRINTDUDE_SITE", "http://127.0.0.1:8787");
             Environment.SetEnvironmentVariable("PRINTDUDE_ABRIR", "0");
         }
+
+        /// <summary>The repository, above tests/bin/Debug/net48.</summary>
+        public static string Raiz => Path.GetFullPath(Path.Combine(Pasta, "..", "..", "..", ".."));
+
+        /// <summary>Where the site stand-in takes the newest version from.</summary>
+        public static string Atualizacoes => Path.Combine(Raiz, ".servicos", "nuvem", "atualizacoes");
 
         static bool servicos;
 
@@ -37,7 +44,7 @@ namespace PrintDude.Tests
         public static void Servicos()
         {
             if (servicos) return;
-            var script = Path.GetFullPath(Path.Combine(Pasta, "..", "..", "..", "..", "stubs", "servicos.sh"));
+            var script = Path.Combine(Raiz, "stubs", "servicos.sh");
             var psi = new ProcessStartInfo("bash", "\"" + script + "\"") { UseShellExecute = false };
             using (var p = Process.Start(psi)!)
             {
@@ -54,9 +61,9 @@ namespace PrintDude.Tests
             return casa;
         }
 
-        public static Process Iniciar(string casa, string argumentos, IDictionary<string, string>? ambiente = null)
+        public static Process Iniciar(string casa, string argumentos, IDictionary<string, string>? ambiente = null, string? exe = null)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Pasta, "PrintDude.exe") + "\" " + argumentos)
+            var psi = new ProcessStartInfo("mono", "\"" + (exe ?? Path.Combine(Pasta, "PrintDude.exe")) + "\" " + argumentos)
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Pasta,
             };

@@ -4,7 +4,8 @@
 //  - Cloud Storage for Firebase (127.0.0.1:9198): upload, download, delete an object;
 //  - the site (PRINTDUDE_SITE, http://127.0.0.1:8787 by default): /printdude/app signs a Google
 //    test account into the Firebase Auth emulator and sends the browser back to the program's
-//    loopback address; /printdude/p/{id} shows a print.
+//    loopback address; /printdude/p/{id} shows a print; /printdude/versao and
+//    /printdude/baixar/{file} serve the newest version (from PRINTDUDE_ATUALIZACOES).
 // Everything is stored for real under PRINTDUDE_NUVEM_DADOS, and each call checks that the bearer
 // token's user (an ID token of the Auth emulator) owns what it touches.
 'use strict';
@@ -17,6 +18,7 @@ const PROJETO = 'seu-projeto';
 const AUTH = process.env.PRINTDUDE_AUTH || 'http://127.0.0.1:9099';
 const SITE = new URL(process.env.PRINTDUDE_SITE || 'http://127.0.0.1:8787');
 const DADOS = process.env.PRINTDUDE_NUVEM_DADOS || path.join(__dirname, '..', '..', '.servicos', 'nuvem');
+const ATUALIZACOES = process.env.PRINTDUDE_ATUALIZACOES || path.join(DADOS, 'atualizacoes');
 const DOCS = path.join(DADOS, 'docs.json');
 const OBJETOS = path.join(DADOS, 'objetos');
 const RAIZ = `/v1/projects/${PROJETO}/databases/(default)/documents`;
@@ -183,7 +185,7 @@ async function site(req, res, url) {
     res.writeHead(302, { Location: `http://127.0.0.1:${porta}/conectar?estado=${encodeURIComponent(estado)}&token=${encodeURIComponent(conta.refreshToken)}` });
     return res.end();
   }
-  const m = /^\/printdude\/p\/([A-Za-z0-9_-]+)(\/imagem)?$/.exec(url.pathname);
+  let m = /^\/printdude\/p\/([A-Za-z0-9_-]+)(\/imagem)?$/.exec(url.pathname);
   if (m) {
     const doc = docs['prints/' + m[1]];
     if (!doc) return responder(res, 404, 'Essa print não existe (ou já foi apagada).', 'text/plain; charset=utf-8');
@@ -194,6 +196,12 @@ async function site(req, res, url) {
 <body style="background:#0D0117;color:#ECDBF3;font-family:sans-serif;text-align:center">
 <img src="/printdude/p/${m[1]}/imagem" alt="print" style="max-width:95vw"><p>${esc(legenda)}</p></body></html>`, 'text/html; charset=utf-8');
   }
+  if (url.pathname === '/printdude/versao') {
+    const arq = path.join(ATUALIZACOES, 'versao.json');
+    return fs.existsSync(arq) ? responder(res, 200, fs.readFileSync(arq)) : erro(res, 404, 'NOT_FOUND');
+  }
+  m = /^\/printdude\/baixar\/([A-Za-z0-9._-]+)$/.exec(url.pathname);
+  if (m && fs.existsSync(path.join(ATUALIZACOES, m[1]))) return responder(res, 200, fs.readFileSync(path.join(ATUALIZACOES, m[1])), 'application/octet-stream');
   return responder(res, 404, 'não achei', 'text/plain; charset=utf-8');
 }
 
