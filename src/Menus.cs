@@ -96,7 +96,9 @@ namespace PrintDude {
         // dropdown itself) reports null, meaning cancel.
         if (!feito) { feito = true; pronto(e.CloseReason == ToolStripDropDownCloseReason.Keyboard ? null : caixa.Text); }
         // Disposal is deferred because the dropdown is still inside its own Closed event here.
-        BeginDispose(dd);
+        // Mono keeps a dropdown closed by Enter or Esc as the active menu until the next click,
+        // which a disposed one would break: there it is left to the collector.
+        if (Type.GetType("Mono.Runtime") == null) BeginDispose(dd);
       };
       ToolStripControlHost host = new ToolStripControlHost(corpo) {
         Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = true,

@@ -9,7 +9,7 @@ namespace PrintDude.Tests
     public class CapturaTestes
     {
         /// <summary>Roda um dos testes embutidos do programa; falhando, mostra o relatório dele.</summary>
-        private static void TesteDoPrograma(string opcao, string relatorio)
+        internal static void TesteDoPrograma(string opcao, string relatorio)
         {
             var pasta = Ajuda.NovaCasa();
             int codigo = Ajuda.Rodar(pasta, opcao + " \"" + pasta + "\"");
