@@ -285,7 +285,8 @@ namespace PrintDude
 
         /// <summary>
         /// O leitor às vezes lê duas vezes uma letra mono (Zzft por zft): a palavra com uma letra a
-        /// mais do que cabe na caixa dela perde uma de duas letras iguais lado a lado (a maiúscula).
+        /// mais do que cabe na caixa dela perde, de duas letras lado a lado que só mudam na caixa
+        /// (Zz), a maiúscula; duas iguais (o rr de correio) ficam.
         /// </summary>
         static string[] SemLetraDobrada(List<PalavraLida> ps, string[] lidas)
         {
@@ -297,7 +298,7 @@ namespace PrintDude
             {
                 if (s.Length - (ps[i].Caixa.Width / passo + 0.4f) < 0.7f) return s;
                 for (int k = 1; k < s.Length; k++)
-                    if (char.IsLetter(s[k]) && char.ToLowerInvariant(s[k - 1]) == char.ToLowerInvariant(s[k]))
+                    if (char.IsLetter(s[k]) && s[k - 1] != s[k] && char.ToLowerInvariant(s[k - 1]) == char.ToLowerInvariant(s[k]))
                         return s.Remove(char.IsUpper(s[k - 1]) ? k - 1 : k, 1);
                 return s;
             }).ToArray();

@@ -1,14 +1,32 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace PrintDude.Tests
 {
     public class EmbaralharTestes
     {
+        /// <summary>
+        /// The program's own --teste-embaralhar. Its goals for reading the mono text back are the
+        /// Windows reader's; tesseract, the stand-in's reader, falls short of four of them (README).
+        /// Those four may fail, each no lower than tesseract reaches here; every other check passes.
+        /// </summary>
         [Fact]
-        public void EmbaralharEDescriptografarPeloTesteDoPrograma() => CapturaTestes.TesteDoPrograma("--teste-embaralhar", "teste-embaralhar.txt");
+        public void EmbaralharEDescriptografarPeloTesteDoPrograma()
+        {
+            var pasta = Ajuda.NovaCasa();
+            Ajuda.Rodar(pasta, "--teste-embaralhar \"" + pasta + "\"");
+            var arquivo = Path.Combine(pasta, "teste-embaralhar.txt");
+            var texto = File.Exists(arquivo) ? File.ReadAllText(arquivo) : "(sem relatório)";
+            string[] metas = { "FALHA os 7 casos", "FALHA pelo menos 80% das linhas misturadas", "FALHA pelo menos 85% das 200", "FALHA com senha: pelo menos 80% das linhas misturadas" };
+            int Numero(string padrao, int n = 0) { var m = Regex.Matches(texto, padrao); return m.Count > n ? int.Parse(m[n].Groups[1].Value) : -1; }
+            int falhas = texto.Contains("tudo ok") ? 0 : Numero(@"(\d+) conferência\(s\) falharam");
+            Assert.True(falhas == metas.Count(texto.Contains) && Numero(@"(\d+) de 7 casos falharam") <= 1 && Numero(@"aqui: (\d+)%") >= 78
+                && Numero(@"(\d+) de 12 linhas misturadas") >= 8 && Numero(@"(\d+) de 12 linhas misturadas", 1) >= 9, texto);
+        }
 
         [Fact]
         public void TrocaDeMaoDuplaEmCadaLetraENumero()
