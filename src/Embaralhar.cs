@@ -53,9 +53,8 @@ namespace PrintDude
             /// <summary>Qual linha da leitura, e ela inteira como fica.</summary>
             public int Numero;
             public string LinhaFinal;
-            /// <summary>Onde pintar (na imagem lida), a altura da letra e as cores.</summary>
+            /// <summary>Onde pintar (na imagem lida; a altura é a da letra) e as cores.</summary>
             public RectangleF Caixa;
-            public float Altura;
             public Color Fundo, Tinta;
         }
 
@@ -212,7 +211,7 @@ namespace PrintDude
                 var lidas = ps.Select(p => CorrigirLeitura(p.Texto, l.Descriptografar)).ToArray();
                 if (!l.Descriptografar)
                 {
-                    string lido = string.Join(" ", ps.Select(p => CorrigirLeitura(p.Texto, false)));
+                    string lido = string.Join(" ", lidas);
                     string trocado = Trocar(lido, l.Chave);
                     saida.Add(Trecho(ps, 0, ps.Count, lido, trocado, n, trocado));
                     continue;
@@ -310,14 +309,13 @@ namespace PrintDude
         {
             var caixa = ps[de].Caixa;
             for (int i = de + 1; i < ate; i++) caixa = RectangleF.Union(caixa, ps[i].Caixa);
-            // The letter height comes from the whole line read, so short words don't shrink.
-            float alto = ps.Max(p => p.Caixa.Bottom) - ps.Min(p => p.Caixa.Top);
             var maior = ps.Skip(de).Take(ate - de).OrderByDescending(p => p.Caixa.Width).First();
             return new Linha
             {
                 Lido = lido, Texto = texto, Numero = numero, LinhaFinal = final,
+                // The letter height comes from the whole line read, so short words don't shrink.
                 Caixa = RectangleF.FromLTRB(caixa.Left, ps.Min(p => p.Caixa.Top), caixa.Right, ps.Max(p => p.Caixa.Bottom)),
-                Altura = alto, Fundo = maior.Fundo, Tinta = maior.Tinta,
+                Fundo = maior.Fundo, Tinta = maior.Tinta,
             };
         }
 
@@ -428,7 +426,7 @@ namespace PrintDude
                     caminho.AddString(linha.Lido, mono ? Familia() : FamiliaMono(), (int)FontStyle.Regular, 100, PointF.Empty, formato);
                     tinta100 = caminho.GetBounds();
                 }
-                float tam = tinta100.Height > 0 ? Math.Max(4, linha.Altura * 100 / tinta100.Height) : Math.Max(4, linha.Altura);
+                float tam = tinta100.Height > 0 ? Math.Max(4, caixa.Height * 100 / tinta100.Height) : Math.Max(4, caixa.Height);
                 // As a path, since Mono draws text without the scale transform.
                 using var texto = new GraphicsPath();
                 texto.AddString(linha.Texto, familia, (int)FontStyle.Regular, tam, PointF.Empty, formato);

@@ -8,13 +8,19 @@ namespace PrintDude.Tests
 {
     public class CapturaTestes
     {
-        /// <summary>Roda um dos testes embutidos do programa; falhando, mostra o relatório dele.</summary>
-        internal static void TesteDoPrograma(string opcao, string relatorio)
+        /// <summary>Roda um teste embutido do programa (opcao PASTA) e devolve o relatório que ele gravou, ou null.</summary>
+        internal static string? Relatorio(string opcao, string relatorio, out int codigo)
         {
             var pasta = Ajuda.NovaCasa();
-            int codigo = Ajuda.Rodar(pasta, opcao + " \"" + pasta + "\"");
+            codigo = Ajuda.Rodar(pasta, opcao + " \"" + pasta + "\"");
             var arquivo = Path.Combine(pasta, relatorio);
-            var texto = File.Exists(arquivo) ? File.ReadAllText(arquivo) : null;
+            return File.Exists(arquivo) ? File.ReadAllText(arquivo) : null;
+        }
+
+        /// <summary>Roda um dos testes embutidos do programa; falhando, mostra o relatório dele.</summary>
+        private static void TesteDoPrograma(string opcao, string relatorio)
+        {
+            var texto = Relatorio(opcao, relatorio, out int codigo);
             Assert.True(codigo == 0 && texto != null && !texto.Contains("FALHA"), "código " + codigo + "\n" + (texto ?? "(sem relatório)"));
         }
 

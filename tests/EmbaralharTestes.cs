@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -17,10 +16,7 @@ namespace PrintDude.Tests
         [Fact]
         public void EmbaralharEDescriptografarPeloTesteDoPrograma()
         {
-            var pasta = Ajuda.NovaCasa();
-            Ajuda.Rodar(pasta, "--teste-embaralhar \"" + pasta + "\"");
-            var arquivo = Path.Combine(pasta, "teste-embaralhar.txt");
-            var texto = File.Exists(arquivo) ? File.ReadAllText(arquivo) : "(sem relatório)";
+            var texto = CapturaTestes.Relatorio("--teste-embaralhar", "teste-embaralhar.txt", out _) ?? "(sem relatório)";
             string[] metas = { "FALHA os 7 casos", "FALHA pelo menos 80% das linhas misturadas", "FALHA pelo menos 85% das 200", "FALHA com senha: pelo menos 80% das linhas misturadas" };
             int Numero(string padrao, int n = 0) { var m = Regex.Matches(texto, padrao); return m.Count > n ? int.Parse(m[n].Groups[1].Value) : -1; }
             int falhas = texto.Contains("tudo ok") ? 0 : Numero(@"(\d+) conferência\(s\) falharam");
