@@ -56,6 +56,8 @@ internal class Captura : Form
 	private Alca alcaAtiva;
 	private Rectangle selOriginal;
 	private readonly List<Action> desfazer = [];
+	/// <summary>A foto de cada passo do Guardar, para soltar quando o passo sai sem rodar.</summary>
+	private readonly Dictionary<Action, Bitmap> fotos = [];
 	private readonly List<TextoObj> textos = [];
 	private IconeBotao? botaoEnviar, botaoFixar, botaoFechar;
 	private Point caixaPos;
@@ -2041,8 +2043,12 @@ internal class Captura : Form
 	private void Empilhar(Action desfaz)
 	{
 		desfazer.Add(desfaz);
-		// Only the last 60 steps are kept.
-		if (desfazer.Count > 60) desfazer.RemoveAt(0);
+		// Only the last 60 steps are kept; a dropped step's snapshot is disposed.
+		if (desfazer.Count > 60)
+		{
+			if (fotos.TryGetValue(desfazer[0], out var foto)) { fotos.Remove(desfazer[0]); foto.Dispose(); }
+			desfazer.RemoveAt(0);
+		}
 	}
 
 	/// <summary>Guarda como estava um pedaço da camada de desenho, para o Ctrl+Z.</summary>
@@ -2051,9 +2057,10 @@ internal class Captura : Form
 		var camada = Topo();
 		r.Intersect(new Rectangle(0, 0, camada.Width, camada.Height));
 		if (r.Width <= 0 || r.Height <= 0) return;
-		// The snapshot belongs to its undo closure and is disposed when that closure runs.
+		// The snapshot belongs to its undo closure and is disposed when that closure runs, or
+		// when the step is dropped unrun (Empilhar, Dispose).
 		var img = camada.Clone(r, camada.PixelFormat);
-		Empilhar(() =>
+		Action desfaz = () =>
 		{
 			using (img)
 			using (var g = Graphics.FromImage(camada))
@@ -2063,7 +2070,9 @@ internal class Captura : Form
 				g.DrawImageUnscaled(img, r.Location);
 			}
 			Redesenhar(r);
-		});
+		};
+		fotos[desfaz] = img;
+		Empilhar(desfaz);
 	}
 
 	private void Desfazer()
@@ -2074,6 +2083,7 @@ internal class Captura : Form
 		if (desfazer.Count == 0) return;
 		var a = desfazer[desfazer.Count - 1];
 		desfazer.RemoveAt(desfazer.Count - 1);
+		fotos.Remove(a);
 		a();
 	}
 
@@ -2594,8 +2604,10 @@ internal class Captura : Form
 	{
 		if (disposing)
 		{
-			// The undo closures hold bitmap snapshots, so they are dropped here.
+			// The undo closures hold bitmap snapshots, so they are disposed and dropped here.
 			desfazer.Clear();
+			foreach (var foto in fotos.Values) foto.Dispose();
+			fotos.Clear();
 			baseTraco?.Dispose();
 			baseBorrar?.Dispose();
 			foreach (var o in recortes)

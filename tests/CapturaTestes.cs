@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -29,6 +31,26 @@ namespace PrintDude.Tests
 
         [Fact]
         public void FixarAPrintPeloTesteDeFixar() => TesteDoPrograma("--teste-fixar", "teste-fixar.txt");
+
+        [Fact]
+        public void OsPassosQueSaemDoDesfazerEOFecharSoltamAsFotos()
+        {
+            using var fundo = new Bitmap(400, 300);
+            var v = new Captura(fundo, new Rectangle(0, 0, 400, 300), new Ajustes()) { TesteSemMenus = true };
+            void Mexer(Point a, Point b) { v.TesteMouse(0, a); v.TesteMouse(1, b); v.TesteMouse(2, b); }
+            Mexer(new Point(10, 10), new Point(390, 290));
+            v.TesteEscolher(Ferramenta.Retangulo);
+            // Each stroke keeps a snapshot of the area in its undo step (the img of Guardar's closure).
+            var desfazer = (List<Action>)typeof(Captura).GetField("desfazer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(v);
+            Bitmap Foto(Action a) => (Bitmap)a.Target.GetType().GetField("img")!.GetValue(a.Target);
+            Mexer(new Point(20, 20), new Point(60, 60));
+            var primeira = Foto(desfazer[0]);
+            for (int i = 0; i < 60; i++) Mexer(new Point(20 + i, 20), new Point(80 + i, 60));
+            Assert.Throws<ArgumentException>(() => primeira.Width);
+            var ultima = Foto(desfazer[desfazer.Count - 1]);
+            v.Dispose();
+            Assert.Throws<ArgumentException>(() => ultima.Width);
+        }
 
         private static RecorteGeo.Estado Pedaco(double cx, double cy, int w, int h, double ang = 0) =>
             new RecorteGeo.Estado { Cx = cx, Cy = cy, W = w, H = h, Ang = ang };
