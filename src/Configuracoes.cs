@@ -125,7 +125,7 @@ internal class Configuracoes : Form
         }));
         // Opening creates the folder first, so a folder that doesn't exist yet still opens. Any
         // failure is ignored.
-        linhaPasta.Controls.Add(Go("Abrir", (_, _) => { try { Directory.CreateDirectory(pasta.Text); Process.Start(pasta.Text); } catch { } }));
+        linhaPasta.Controls.Add(Go("Abrir", (_, _) => { try { Directory.CreateDirectory(pasta.Text); Abrir(pasta.Text); } catch { } }));
         raiz.Controls.Add(linhaPasta);
         raiz.Controls.Add(Nota("Como visitante a cópia é sempre guardada (o link na nuvem some em 30 dias)."));
 
