@@ -1856,7 +1856,9 @@ internal class Captura : Form
 		// see no open box.
 		caixaTexto = null;
 		Controls.Remove(c);
+		var fonte = c.Font;   // the box's own FonteCaixa, which disposing the box leaves
 		c.Dispose();
+		fonte.Dispose();
 		if (textoEditado != null)
 		{
 			Redesenhar(LimitesTexto(textoEditado));
