@@ -26,11 +26,13 @@ namespace PrintDude
                 if (Environment.GetEnvironmentVariable("PRINTDUDE_ABRIR") == "0")
                     Console.WriteLine("URL " + url);
                 else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                // Overall limit of 10 minutes; cancelling stops the listener, which makes the
-                // pending accept throw and the method return null.
+                // Overall limit of 10 minutes; cancelling or reaching the limit stops the listener,
+                // which makes the pending accept throw and the method return null.
                 DateTime limite = DateTime.UtcNow.AddMinutes(10);
-                using (cancelar.Register(() => { try { escuta.Stop(); } catch { } }))
+                using (var prazo = CancellationTokenSource.CreateLinkedTokenSource(cancelar))
+                using (prazo.Token.Register(() => { try { escuta.Stop(); } catch { } }))
                 {
+                    prazo.CancelAfter(limite - DateTime.UtcNow);
                     while (DateTime.UtcNow < limite && !cancelar.IsCancellationRequested)
                     {
                         TcpClient c;
