@@ -544,7 +544,7 @@ internal class App : ApplicationContext
             }
             // Guest links, deleted prints and limit warnings show even when the user turned off
             // routine notices.
-            Avisar("Link copiado!", r.Link + extra, importante: sessao!.Visitante || r.Apagou != null || extra.Contains("200 prints"));
+            Avisar("Link copiado!", r.Link + extra, importante: sessao!.Visitante || r.Apagou != null || extra.Contains("200 prints"), link: r.Link);
             if (ajustes.AbrirLink) Abrir(r.Link);
         }
         catch (ErroPD e) when (e.Codigo == "sessao")
@@ -571,9 +571,11 @@ internal class App : ApplicationContext
         string Local() => local ??= SalvarLocal(dados, tipo);
     }
 
-    private void Avisar(string titulo, string texto, bool importante = true)
+    private void Avisar(string titulo, string texto, bool importante = true, string? link = null)
     {
         if (!importante && !ajustes.Avisos) return;
+        // A click on the balloon opens only the link of the notice it shows.
+        linkDoAviso = link;
         icone.BalloonTipTitle = titulo;
         // The balloon text is capped at 250 characters.
         icone.BalloonTipText = texto.Length > 250 ? texto.Substring(0, 250) : texto;
