@@ -22,6 +22,10 @@ namespace PrintDude {
     /// <summary>Quando definido, os menus abrem neste controle e ponto em vez de acima do botão.</summary>
     public static (Control drop, Point local)? NoMouse;
 
+    // The menus' fonts, made once: a strip or a control does not dispose the font it is given.
+    static readonly Font Fonte = new Font("Segoe UI", 9.5f), FonteTitulo = new Font("Segoe UI", 9.5f, FontStyle.Bold),
+      FonteCaixa = new Font("Segoe UI", 10.5f), FonteNota = new Font("Segoe UI", 8.5f), FonteBotao = new Font("Segoe UI", 9);
+
     /// <summary>
     /// Every size is multiplied by esc so menus scale with the screen; with esc = 1.5 the image
     /// margin is 66 x 33 px.
@@ -30,7 +34,7 @@ namespace PrintDude {
       return new ContextMenuStrip {
         Renderer = new ToolStripProfessionalRenderer(new CoresMenu()) { RoundedEdges = false },
         BackColor = Tema.Noite, ForeColor = Color.White, ShowCheckMargin = true, ShowImageMargin = true,
-        ImageScalingSize = new Size((int)(44 * esc), (int)(22 * esc)), Font = new Font("Segoe UI", 9.5f),
+        ImageScalingSize = new Size((int)(44 * esc), (int)(22 * esc)), Font = Fonte,
       };
     }
 
@@ -61,17 +65,17 @@ namespace PrintDude {
       };
       corpo.Controls.Add(new Label {
         Text = "Senha do Embaralhar", ForeColor = Color.White, AutoSize = true,
-        Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Margin = new Padding(0, 0, 0, (int)(6 * esc)),
+        Font = FonteTitulo, Margin = new Padding(0, 0, 0, (int)(6 * esc)),
       }, 0, 0);
       TextBox caixa = new TextBox {
         Text = atual ?? "", UseSystemPasswordChar = true, Width = w,
-        Font = new Font("Segoe UI", 10.5f), BorderStyle = BorderStyle.FixedSingle,
+        Font = FonteCaixa, BorderStyle = BorderStyle.FixedSingle,
         BackColor = Tema.Sobre, ForeColor = Color.White, Margin = Padding.Empty,
       };
       corpo.Controls.Add(caixa, 0, 1);
       corpo.Controls.Add(new Label {
         Text = "Vazia = sem senha. A mesma senha desembaralha. Enter confirma.",
-        ForeColor = Color.FromArgb(184, 168, 200), Font = new Font("Segoe UI", 8.5f),
+        ForeColor = Color.FromArgb(184, 168, 200), Font = FonteNota,
         AutoSize = true, MaximumSize = new Size(w, 0), Margin = new Padding(0, (int)(6 * esc), 0, 0),
       }, 0, 2);
       // Guards against calling pronto twice: closing the dropdown from aplicar also raises Closed,
@@ -248,7 +252,7 @@ namespace PrintDude {
       }
       Button mais = new Button {
         Text = "Mais cores…", FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Tema.Sobre,
-        Font = new Font("Segoe UI", 9), Dock = DockStyle.Fill, Margin = new Padding(pad / 2), Height = tam,
+        Font = FonteBotao, Dock = DockStyle.Fill, Margin = new Padding(pad / 2), Height = tam,
         Cursor = Cursors.Hand,
       };
       mais.FlatAppearance.BorderColor = Tema.RoxoFundo;
