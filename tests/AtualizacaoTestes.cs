@@ -55,6 +55,7 @@ namespace PrintDude.Tests
                 Despublicar();
                 if (!velho.HasExited) velho.Kill();
                 Ajuda.Comando("pkill", "-f \"" + exe + "\"");
+                Ajuda.Esperar(() => Ajuda.Comando("pgrep", "-f \"" + exe + "\"").Trim().Length == 0, 10);
             }
         }
 

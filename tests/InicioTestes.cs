@@ -26,7 +26,8 @@ namespace PrintDude.Tests
                 Assert.Contains(Directory.GetFiles(Path.Combine(casa, ".mono", "registry"), "values.xml", SearchOption.AllDirectories),
                     f => File.ReadAllText(f).Contains("--bandeja"));
             }
-            finally { if (!p.HasExited) p.Kill(); }
+            // Waits for the exit, so the next test finds its keys free on the display.
+            finally { if (!p.HasExited) { p.Kill(); p.WaitForExit(); } }
         }
 
         [Fact]
