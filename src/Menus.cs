@@ -268,7 +268,9 @@ namespace PrintDude {
       grade.SetColumnSpan(mais, 4);
       ToolStripControlHost host = new ToolStripControlHost(grade) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = true };
       dd.Items.Add(host);
-      dd.Closed += delegate { BeginDispose(dd); };
+      // As in Senha: under Mono a dropdown closed by a click on a colour stays the active menu, and
+      // a disposed one would break the next click, so there it is left to the collector.
+      dd.Closed += delegate { if (Type.GetType("Mono.Runtime") == null) BeginDispose(dd); };
       Mostrar(dd, botao);
     }
 
