@@ -21,7 +21,8 @@ namespace PrintDude
     internal enum Acao
     {
         Nada,
-        Cancelar,
+        // Cancelling leaves nothing to do, as a capture closed any other way.
+        Cancelar = Nada,
         Copiar,
         Salvar,
         Enviar,

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -50,6 +53,45 @@ namespace PrintDude.Tests
             var ultima = Foto(desfazer[desfazer.Count - 1]);
             v.Dispose();
             Assert.Throws<ArgumentException>(() => ultima.Width);
+        }
+
+        /// <summary>Where the windows of this size are on the screen (Mono makes one X window per control).</summary>
+        private static List<Point> Quadrados(int lado)
+        {
+            var lista = new List<Point>();
+            foreach (Match m in Regex.Matches(Ajuda.Comando("xwininfo", "-root -tree"), lado + "x" + lado + @"\+-?\d+\+-?\d+\s+\+(\d+)\+(\d+)"))
+                lista.Add(new Point(int.Parse(m.Groups[1].Value) + lado / 2, int.Parse(m.Groups[2].Value) + lado / 2));
+            return lista;
+        }
+
+        [Fact]
+        public void DepoisDaPaletaACapturaSegueEOCancelarNaoMandaAPrint()
+        {
+            using var p = Ajuda.Iniciar(Ajuda.NovaCasa(), "");
+            try
+            {
+                var tela = Screen.PrimaryScreen.Bounds;
+                bool Aberta() => Ajuda.Janelas("PrintDude").Any(j => j.Size == tela.Size);
+                // Without a session the welcome dialog is open; a print sent without one opens a second.
+                int BoasVindas() => Ajuda.Janelas("PrintDude").Count(j => j.Width > 450 && j.Width < tela.Width);
+                Assert.True(Ajuda.Esperar(() => BoasVindas() == 1), "as boas-vindas não apareceram");
+                Ajuda.Comando("xdotool", "key ctrl+shift+x");
+                Assert.True(Ajuda.Esperar(Aberta), "o atalho não abriu a captura");
+                void Clicar(Point c) { Ajuda.Comando("xdotool", "mousemove " + c.X + " " + c.Y + " click 1"); Thread.Sleep(700); }
+                Ajuda.Comando("xdotool", "mousemove 20 100 mousedown 1 mousemove 200 300 mousemove 400 400 mouseup 1");
+                Thread.Sleep(700);
+                // The area ends at x 400, so the bar sits at the screen's left edge under it: Cor is
+                // its 12th button, Fechar its last.
+                var botoes = Quadrados(34).Distinct().OrderBy(c => c.X).ToList();
+                Clicar(botoes[11]);
+                Clicar(Quadrados(26).First());   // the palette's first colour
+                Clicar(new Point(200, 250));
+                Assert.True(Aberta(), "depois de escolher a cor na paleta, um clique fechou a captura");
+                Clicar(botoes.Last());
+                Assert.True(Ajuda.Esperar(() => !Aberta(), 10), "o Fechar não fechou a captura");
+                Assert.False(Ajuda.Esperar(() => BoasVindas() > 1, 3), "cancelar a captura foi mandar a print");
+            }
+            finally { if (!p.HasExited) { p.Kill(); p.WaitForExit(); } }
         }
 
         private static RecorteGeo.Estado Pedaco(double cx, double cy, int w, int h, double ang = 0) =>
