@@ -530,7 +530,6 @@ internal class App : ApplicationContext
             // it, the next start would load a stale token.
             Guarda.Salvar(sessao!); // o servidor pode ter girado o refresh_token
             Clipboard.SetText(r.Link);
-            linkDoAviso = r.Link;
             var extra = sessao!.Visitante ? "\nVisitante: este link é apagado depois de 30 dias." : "";
             if (r.Apagou != null) extra += "\nSua conta estava com 200 prints: a mais antiga foi apagada.";
             else if (!sessao.Visitante)
@@ -556,7 +555,6 @@ internal class App : ApplicationContext
         }
         catch (Exception e)
         {
-            linkDoAviso = null;
             Local();
             Avisar("Não deu para enviar", (e is ErroPD ? e.Message : "Confira a internet.") + "\nA print ficou salva no PC.",
                 importante: true);
