@@ -73,7 +73,7 @@ namespace PrintDude
             string token = null;
             if (linha.Length >= 2 && linha[0] == "GET" && linha[1].StartsWith("/conectar?"))
             {
-                string induo = null, itoken = null;
+                string iestado = null, itoken = null;
                 foreach (string par in linha[1].Substring("/conectar?".Length).Split('&'))
                 {
                     int i = par.IndexOf('=');
@@ -81,12 +81,12 @@ namespace PrintDude
                     // '+' is turned into a space before unescaping, as in form-encoded query
                     // strings.
                     string chave = par.Substring(0, i), valor = Uri.UnescapeDataString(par.Substring(i + 1).Replace('+', ' '));
-                    if (chave == "estado") induo = valor;
+                    if (chave == "estado") iestado = valor;
                     else if (chave == "token") itoken = valor;
                 }
                 // A missing or different estado rejects the token; an empty token is rejected as
                 // well.
-                if (induo == estado && !string.IsNullOrEmpty(itoken)) token = itoken;
+                if (iestado == estado && !string.IsNullOrEmpty(itoken)) token = itoken;
             }
             byte[] corpo = Encoding.UTF8.GetBytes(token != null ? Pronto : Erro);
             byte[] cab = Encoding.ASCII.GetBytes("HTTP/1.1 " + (token != null ? "200 OK" : "400 Bad Request") + "\r\n"
