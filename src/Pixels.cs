@@ -23,8 +23,8 @@ namespace PrintDude
         /// (0..1). Sem área → branco/preto.</returns>
         public (Color, Color) Cores(RectangleF f, int miolo = 12)
         {
-            Color Cor((double Item1, double Item2, double Item3) aj) =>
-                Color.FromArgb(Byte(aj.Item1), Byte(aj.Item2), Byte(aj.Item3));
+            Color Cor((double R, double G, double B) c) =>
+                Color.FromArgb(Byte(c.R), Byte(c.G), Byte(c.B));
 
             // Fractions become pixel bounds. The start is floored, the end is rounded up, and both
             // are clamped to the image.
@@ -32,7 +32,7 @@ namespace PrintDude
             int y0 = Math.Max(0, (int)(f.Top * H)), y1 = Math.Min(H, (int)Math.Ceiling(f.Bottom * H));
 
             // Luminância de cada pixel da região (amostrando grade pra não pesar)
-            var claro = new List<(double Lum, double R, double G, double B)>();
+            var amostras = new List<(double Lum, double R, double G, double B)>();
             if (x1 > x0 && y1 > y0)
             {
                 // The step keeps the sample near 40000 pixels. A 1000x800 region gives
@@ -46,30 +46,30 @@ namespace PrintDude
                         // Alpha is ignored.
                         int i = (by * W + bx) * 4;                  // BGRA
                         double b = dados[i] / 255.0, g = dados[i + 1] / 255.0, r = dados[i + 2] / 255.0;
-                        claro.Add((0.299 * r + 0.587 * g + 0.114 * b, r, g, b));
+                        amostras.Add((0.299 * r + 0.587 * g + 0.114 * b, r, g, b));
                     }
             }
             // An empty region, or fractions lying wholly outside 0..1, gives white background and
             // black text.
-            if (claro.Count == 0) return (Color.White, Color.Black);
+            if (amostras.Count == 0) return (Color.White, Color.Black);
 
             // separa em 2 (claro/escuro) e escolhe o lado MAIOR como fundo
-            double litro = claro.Average(p => p.Lum);
-            var altos = claro.Where(p => p.Lum >= litro).ToList();
-            var baixos = claro.Where(p => p.Lum < litro).ToList();
+            double lumMedia = amostras.Average(p => p.Lum);
+            var altos = amostras.Where(p => p.Lum >= lumMedia).ToList();
+            var baixos = amostras.Where(p => p.Lum < lumMedia).ToList();
             // On a tie the bright side becomes the background.
             var lado = altos.Count >= baixos.Count ? altos : baixos;
-            var fundo = Gz(lado);
-            double lumFundo = 0.299 * fundo.Item1 + 0.587 * fundo.Item2 + 0.114 * fundo.Item3;
+            var fundo = Media(lado);
+            double lumFundo = 0.299 * fundo.R + 0.587 * fundo.G + 0.114 * fundo.B;
 
             // letra = média dos pixels MAIS DIFERENTES do fundo
-            var porDiferenca = claro.OrderByDescending(c =>
-                Math.Abs(c.R - fundo.Item1) + Math.Abs(c.G - fundo.Item2) + Math.Abs(c.B - fundo.Item3)).ToList();
+            var porDiferenca = amostras.OrderByDescending(c =>
+                Math.Abs(c.R - fundo.R) + Math.Abs(c.G - fundo.G) + Math.Abs(c.B - fundo.B)).ToList();
             // This keeps the 1/miolo most different samples, never fewer than one. With the
             // default of 12, 1200 samples keep 100.
-            var miolho = porDiferenca.Take(Math.Max(1, porDiferenca.Count / miolo));
-            var letra = Gz(miolho);
-            double lumLetra = 0.299 * letra.Item1 + 0.587 * letra.Item2 + 0.114 * letra.Item3;
+            var maisDiferentes = porDiferenca.Take(Math.Max(1, porDiferenca.Count / miolo));
+            var letra = Media(maisDiferentes);
+            double lumLetra = 0.299 * letra.R + 0.587 * letra.G + 0.114 * letra.B;
 
             // letra colada no fundo -> empurra pro preto ou branco contrário ao fundo
             if (Math.Abs(lumFundo - lumLetra) < 0.35)
@@ -77,10 +77,10 @@ namespace PrintDude
                 // Text under 0.35 luminance away from the background moves 60% toward black on a
                 // light background, or toward white on a dark one. For example, a channel at 0.7
                 // becomes 0.7 + (0 - 0.7)*0.6 = 0.28.
-                double preto = lumFundo > 0.5 ? 0 : 1, f2 = 0.6;
-                letra = (letra.Item1 + (preto - letra.Item1) * f2,
-                         letra.Item2 + (preto - letra.Item2) * f2,
-                         letra.Item3 + (preto - letra.Item3) * f2);
+                double contrario = lumFundo > 0.5 ? 0 : 1, f2 = 0.6;
+                letra = (letra.R + (contrario - letra.R) * f2,
+                         letra.G + (contrario - letra.G) * f2,
+                         letra.B + (contrario - letra.B) * f2);
             }
             return (Cor(fundo), Cor(letra));
         }
@@ -90,7 +90,7 @@ namespace PrintDude
         /// </summary>
         private static int Byte(double v) => Math.Max(0, Math.Min(255, (int)Math.Round(v * 255.0)));
 
-        internal static (double, double, double) Gz(IEnumerable<(double Lum, double R, double G, double B)> l)
+        internal static (double R, double G, double B) Media(IEnumerable<(double Lum, double R, double G, double B)> l)
         {
             double r = 0, g = 0, b = 0; int n = 0;
             foreach (var (_, R, G, B) in l) { r += R; g += G; b += B; n++; }
