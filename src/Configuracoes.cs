@@ -92,8 +92,8 @@ internal class Configuracoes : Form
         aviso.MaximumSize = new Size(520, 0);
         raiz.Controls.Add(aviso);
         var linhaAtalhos = Linha();
-        linhaAtalhos.Controls.Add(Go("Tentar as teclas de novo", (_, _) => atalhos.TentarAgora()));
-        linhaAtalhos.Controls.Add(Go("Tirar print agora", (_, _) => PedePrint?.Invoke()));
+        linhaAtalhos.Controls.Add(Botao("Tentar as teclas de novo", (_, _) => atalhos.TentarAgora()));
+        linhaAtalhos.Controls.Add(Botao("Tirar print agora", (_, _) => PedePrint?.Invoke()));
         raiz.Controls.Add(linhaAtalhos);
         raiz.Controls.Add(Nota("Se uma tecla aparece \"em uso\", outro programa está com ela (Flameshot, Lightshot, Snipping Tool do Windows…). O PrintDude tenta de novo sozinho a cada 15 segundos. No Windows 11, a tecla Print Screen pode estar ligada à captura do Windows: Configurações → Acessibilidade → Teclado → desligue \"Usar a tecla Print Screen para abrir a captura de tela\"."));
         atalhos.Mudou += MostrarEstado;
@@ -118,14 +118,14 @@ internal class Configuracoes : Form
         pasta.BorderStyle = BorderStyle.FixedSingle;
         pasta.Margin = new Padding(0, 3, 6, 0);
         linhaPasta.Controls.Add(pasta);
-        linhaPasta.Controls.Add(Go("Escolher…", (_, _) =>
+        linhaPasta.Controls.Add(Botao("Escolher…", (_, _) =>
         {
             using var dlg = new FolderBrowserDialog { SelectedPath = pasta.Text, Description = "Pasta das prints do PrintDude" };
             if (dlg.ShowDialog(this) == DialogResult.OK) pasta.Text = dlg.SelectedPath;
         }));
         // Opening creates the folder first, so a folder that doesn't exist yet still opens. Any
         // failure is ignored.
-        linhaPasta.Controls.Add(Go("Abrir", (_, _) => { try { Directory.CreateDirectory(pasta.Text); Abrir(pasta.Text); } catch { } }));
+        linhaPasta.Controls.Add(Botao("Abrir", (_, _) => { try { Directory.CreateDirectory(pasta.Text); Abrir(pasta.Text); } catch { } }));
         raiz.Controls.Add(linhaPasta);
         raiz.Controls.Add(Nota("Como visitante a cópia é sempre guardada (o link na nuvem some em 30 dias)."));
 
@@ -134,11 +134,11 @@ internal class Configuracoes : Form
         raiz.Controls.Add(cbIniciar = Marca("Abrir junto com o Windows", iniciarComWindows));
         raiz.Controls.Add(cbAtualizar = Marca("Atualizar sozinho quando sair versão nova", a.Atualizar));
         var linhaPrograma = Linha();
-        linhaPrograma.Controls.Add(Go("Procurar atualização agora", (_, _) => PedeAtualizar?.Invoke()));
+        linhaPrograma.Controls.Add(Botao("Procurar atualização agora", (_, _) => PedeAtualizar?.Invoke()));
         // The uninstall button only appears when running from the installed copy.
         if (Instalacao.RodandoInstalado)
-            linhaPrograma.Controls.Add(Go("Desinstalar…", (_, _) => PedeDesinstalar?.Invoke()));
-        linhaPrograma.Controls.Add(Go("Fechar o PrintDude", (_, _) => PedeFechar?.Invoke()));
+            linhaPrograma.Controls.Add(Botao("Desinstalar…", (_, _) => PedeDesinstalar?.Invoke()));
+        linhaPrograma.Controls.Add(Botao("Fechar o PrintDude", (_, _) => PedeFechar?.Invoke()));
         raiz.Controls.Add(linhaPrograma);
 
         // ===== conta Google =====
@@ -147,7 +147,7 @@ internal class Configuracoes : Form
         conta.Margin = new Padding(0, 0, 0, 4);
         raiz.Controls.Add(conta);
         var linhaConta = Linha();
-        btConta = Go("…", (_, _) =>
+        btConta = Botao("…", (_, _) =>
         {
             // logado is read at click time, so the button signs out if there is a real account and
             // opens login otherwise. AtualizarConta then refreshes the text to match the new
@@ -157,10 +157,10 @@ internal class Configuracoes : Form
         });
         linhaConta.Controls.Add(btConta);
         // Visible only in visitor mode; it raises the same PedeSair event as signing out.
-        btSairVisitante = Go("Sair do modo visitante", (_, _) => { PedeSair?.Invoke(); AtualizarConta(); });
+        btSairVisitante = Botao("Sair do modo visitante", (_, _) => { PedeSair?.Invoke(); AtualizarConta(); });
         linhaConta.Controls.Add(btSairVisitante);
-        linhaConta.Controls.Add(Go("Minhas prints no site", (_, _) => Abrir("https://prints.example/printdude/galeria")));
-        linhaConta.Controls.Add(Go("Privacidade e termos", (_, _) => Abrir("https://prints.example/printdude/termos")));
+        linhaConta.Controls.Add(Botao("Minhas prints no site", (_, _) => Abrir("https://prints.example/printdude/galeria")));
+        linhaConta.Controls.Add(Botao("Privacidade e termos", (_, _) => Abrir("https://prints.example/printdude/termos")));
         raiz.Controls.Add(linhaConta);
         // Called once here so the button text and the visitor button are correct before the window
         // is first shown.
@@ -169,12 +169,12 @@ internal class Configuracoes : Form
         // ===== rodapé =====
         var linhaFim = Linha();
         linhaFim.Margin = new Padding(0, 18, 0, 0);
-        linhaFim.Controls.Add(Go("Restaurar padrões", (_, _) => Restaurar()));
+        linhaFim.Controls.Add(Botao("Restaurar padrões", (_, _) => Restaurar()));
         linhaFim.Controls.Add(new Label { Width = 110 });   // espaço entre os dois grupos de botões
         // Close happens only when Aplicar succeeds. On failure the warning stays visible.
-        var salvar = Go("Salvar", (_, _) => { if (Aplicar(a)) Close(); }, principal: true);
+        var salvar = Botao("Salvar", (_, _) => { if (Aplicar(a)) Close(); }, principal: true);
         linhaFim.Controls.Add(salvar);
-        linhaFim.Controls.Add(Go("Cancelar", (_, _) => Close()));
+        linhaFim.Controls.Add(Botao("Cancelar", (_, _) => Close()));
         raiz.Controls.Add(linhaFim);
         // Leaving no accept button means pressing Enter, for example while in the folder box, does
         // not save and close by accident.
@@ -262,7 +262,7 @@ internal class Configuracoes : Form
     /// Shared button factory. principal gives the purple fill with a magenta border, used for
     /// Salvar.
     /// </summary>
-    internal static Button Go(string t, EventHandler c, bool principal = false)
+    internal static Button Botao(string t, EventHandler c, bool principal = false)
     {
         var b = new Button
         {

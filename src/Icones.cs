@@ -123,7 +123,7 @@ namespace PrintDude
                     case Icone.Cor:
                         // The swatch is filled before the outline so the fg ring stays visible
                         // whatever the chosen colour is.
-                        using (SolidBrush preenche2 = new SolidBrush(cor)) g.FillEllipse(preenche2, 3, 3, 18, 18);
+                        using (SolidBrush preenche = new SolidBrush(cor)) g.FillEllipse(preenche, 3, 3, 18, 18);
                         g.DrawEllipse(p, 3, 3, 18, 18);
                         break;
                     case Icone.Desfazer:
