@@ -122,8 +122,8 @@ namespace PrintDude
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = this.MinimizeBox = false;
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.BackColor = System.Drawing.Color.FromArgb(13, 1, 23);
-            this.ForeColor = System.Drawing.Color.FromArgb(236, 219, 243);
+            this.BackColor = Noite;
+            this.ForeColor = Lilas;
             this.Font = new System.Drawing.Font("Segoe UI", 10f);
             // DPI scaling plus GrowAndShrink autosize lets the window size itself to the panel, so
             // no fixed size is set.
@@ -139,22 +139,22 @@ namespace PrintDude
                 WrapContents = false, MaximumSize = new System.Drawing.Size(460, 0),
             };
 
-            plano.Controls.Add(Ha("PrintDude", 20f, System.Drawing.FontStyle.Bold, System.Drawing.Color.FromArgb(216, 40, 248)));
-            plano.Controls.Add(Ha(paraEnviar
+            plano.Controls.Add(Rotulo("PrintDude", 20f, System.Drawing.FontStyle.Bold, Magenta));
+            plano.Controls.Add(Rotulo(paraEnviar
                 ? "Para mandar a print pra nuvem, escolha como usar:"
                 : "Aperte " + tecla + " para tirar print. Antes, escolha como usar:", 11f));
 
             plano.Controls.Add(Botao("Entrar com Google", true, Opcao.Google));
-            plano.Controls.Add(Ha("Grátis: até 200 prints guardadas, com galeria em soltevik.example/printdude. Cada print fica guardada por 1 ano.", 9f));
+            plano.Controls.Add(Rotulo("Grátis: até 200 prints guardadas, com galeria em soltevik.example/printdude. Cada print fica guardada por 1 ano.", 9f));
 
             plano.Controls.Add(Botao("Usar como visitante", false, Opcao.Visitante));
-            plano.Controls.Add(Ha("Atenção: como visitante, a print fica salva no seu computador e ganha um link na nuvem que é APAGADO DEPOIS DE 30 DIAS.", 9f, System.Drawing.FontStyle.Bold));
+            plano.Controls.Add(Rotulo("Atenção: como visitante, a print fica salva no seu computador e ganha um link na nuvem que é APAGADO DEPOIS DE 30 DIAS.", 9f, System.Drawing.FontStyle.Bold));
 
             var links = new LinkLabel
             {
                 Text = "Política de privacidade · Termos de uso", AutoSize = true,
-                LinkColor = System.Drawing.Color.FromArgb(216, 40, 248),
-                ActiveLinkColor = System.Drawing.Color.FromArgb(236, 219, 243),
+                LinkColor = Magenta,
+                ActiveLinkColor = Lilas,
                 Margin = new Padding(0, 6, 0, 0),
             };
             // A LinkLabel starts with one link covering its whole text. It is cleared so that only
@@ -172,7 +172,7 @@ namespace PrintDude
                 catch { }
             };
             plano.Controls.Add(links);
-            plano.Controls.Add(Ha("Os links das prints são públicos (quem tiver o link vê), longos e aleatórios. A equipe da SolteVik pode ver o que é enviado para moderação.", 8.5f));
+            plano.Controls.Add(Rotulo("Os links das prints são públicos (quem tiver o link vê), longos e aleatórios. A equipe da SolteVik pode ver o que é enviado para moderação.", 8.5f));
 
             this.Controls.Add(plano);
         }
@@ -183,7 +183,7 @@ namespace PrintDude
         private static readonly System.Drawing.Color Magenta = System.Drawing.Color.FromArgb(216, 40, 248);
         private static readonly System.Drawing.Color Roxo = System.Drawing.Color.FromArgb(139, 12, 232);
 
-        internal static Label Ha(string t, float tam = 10f,
+        internal static Label Rotulo(string t, float tam = 10f,
             System.Drawing.FontStyle e = System.Drawing.FontStyle.Regular, System.Drawing.Color? cor = null) =>
             new Label
             {
@@ -207,7 +207,7 @@ namespace PrintDude
             };
             b.FlatAppearance.BorderColor = principal
                 ? Magenta
-                : System.Drawing.Color.FromArgb(106, 74, 134);
+                : Tema.RoxoFundo;
             // Escolha is set only by a button. Closing with the title-bar X leaves it at Nada.
             b.Click += (s, e) => {
                 Escolha = o;
