@@ -123,17 +123,13 @@ namespace PrintDude {
       m.ShowCheckMargin = com; m.ShowImageMargin = false;
       if (com) {
         foreach (var it in marcados) {
-          // Copied to a local so each delegate calls its own action, not the one from the tuple of
-          // the last pass.
-          Action acao = it.acao;
-          m.Items.Add(new ToolStripMenuItem(it.txt, null, delegate { acao(); }) { Checked = it.ok, ForeColor = Color.White });
+          m.Items.Add(new ToolStripMenuItem(it.txt, null, delegate { it.acao(); }) { Checked = it.ok, ForeColor = Color.White });
         }
         m.Items.Add(new ToolStripSeparator());
       }
       foreach (var it in itens) {
         if (!it.HasValue) { m.Items.Add(new ToolStripSeparator()); continue; }
-        Action a = it.Value.acao;
-        m.Items.Add(new ToolStripMenuItem(it.Value.txt, null, delegate { a(); }) { Enabled = it.Value.ok, ForeColor = Color.White });
+        m.Items.Add(new ToolStripMenuItem(it.Value.txt, null, delegate { it.Value.acao(); }) { Enabled = it.Value.ok, ForeColor = Color.White });
       }
       // Each call builds a new menu, so it must be disposed after closing or the strips and their
       // images accumulate.
@@ -141,7 +137,7 @@ namespace PrintDude {
       Mostrar(m, botao);
     }
 
-    // ---------- Espessura (pincel / desenho do modelo B) ----------
+    // ---------- Espessura (pincel / desenho) ----------
 
     public static void Espessura(Control botao, float esc, int[] opcoes, int atual, Color cor, bool marcaTexto, Action<int> escolher) {
       ContextMenuStrip m = Novo(esc);
@@ -160,9 +156,7 @@ namespace PrintDude {
             g.DrawLine(caneta, 6 * esc, bmp.Height / 2f, bmp.Width - 6 * esc, bmp.Height / 2f);
           }
         }
-        // Copied so each item's handler captures its own width.
-        int tt = larg;
-        m.Items.Add(new ToolStripMenuItem(tt + " px", bmp, delegate { escolher(tt); }) { Checked = tt == atual, ForeColor = Color.White });
+        m.Items.Add(new ToolStripMenuItem(larg + " px", bmp, delegate { escolher(larg); }) { Checked = larg == atual, ForeColor = Color.White });
       }
       m.Closed += delegate { BeginDispose(m); };
       Mostrar(m, botao);
@@ -186,8 +180,7 @@ namespace PrintDude {
             g.DrawString("Aa", f, Brushes.White, (bmp.Width - sz.Width) / 2f, (bmp.Height - sz.Height) / 2f);
           }
         }
-        int tt = t;
-        m.Items.Add(new ToolStripMenuItem(t.ToString(), bmp, delegate { escolher(tt); }) { Checked = t == atual, ForeColor = Color.White });
+        m.Items.Add(new ToolStripMenuItem(t.ToString(), bmp, delegate { escolher(t); }) { Checked = t == atual, ForeColor = Color.White });
       }
       m.Items.Add(new ToolStripSeparator());
       m.Items.Add(new ToolStripMenuItem("Fundo transparente", Amostra(esc, Color.Transparent), delegate { escolherFundo(Color.Transparent); })
