@@ -43,7 +43,7 @@ internal class CaixaTecla : TextBox
         {   // ainda só os modificadores: mostra as combinações possíveis, espera a tecla principal
             // Nome gives "Ctrl+Nenhum" here, so that suffix is removed and "+…" shows that a main
             // key is still expected.
-            Text = Ajustes.Nome(e.Modifiers | Keys.None).Replace("+Nenhum", "") + "+…";
+            Text = Ajustes.Nome(e.Modifiers).Replace("+Nenhum", "") + "+…";
             return;
         }
         Aceitar(k);
