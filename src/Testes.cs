@@ -465,19 +465,19 @@ namespace PrintDude
                     // Picks the piece 200..260 x 560..600 and moves its centre from (230, 580) to
                     // (230, 540).
                     Mexer(new Point(230, 580), new Point(230, 540));
-                    var uau = ImagemDoRecorte();
+                    var cortada = ImagemDoRecorte();
                     Foto("6-contorno-do-recorte.png");
                     v.TesteTecla(Keys.Escape);
                     Conferir("Esc na tesoura: volta para o Mover, solta o pedaço e mantém o corte",
                         v.TesteFerramenta == Ferramenta.Mover && v.TesteRecorte == null &&
-                        !v.IsDisposed && !Igual(uau, ela) && Igual(ImagemDoRecorte(), uau));
+                        !v.IsDisposed && !Igual(cortada, ela) && Igual(ImagemDoRecorte(), cortada));
 
                     v.TesteEscolher(Ferramenta.Recortar);
                     Mexer(new Point(300, 560), new Point(340, 600));
                     v.TesteTecla(Keys.Escape);
                     Conferir("Esc na tesoura com pedaço só escolhido: sai da tesoura sem mudar a imagem",
                         v.TesteFerramenta == Ferramenta.Mover && v.TesteRecorte == null &&
-                        !v.IsDisposed && Igual(ImagemDoRecorte(), uau));
+                        !v.IsDisposed && Igual(ImagemDoRecorte(), cortada));
 
                     // Borrar por cima de um pedaço, e o desfazer devolve a imagem.
                     v.TesteEscolher(Ferramenta.Borrar);
@@ -580,27 +580,27 @@ namespace PrintDude
                     // a rolagem com um pedaço escolhido aumenta o pedaço
                     v.TesteEscolher(Ferramenta.Recortar);
                     Mexer(new Point(420, 560), new Point(480, 600));
-                    var comPecaFle = ImagemDoRecorte();
+                    var comPecaRolagem = ImagemDoRecorte();
                     v.TesteRolagem(2, Point.Empty);
                     v.TesteRolagem(1, Point.Empty);
                     Dizer("rolagem:  " + DadosDoRecorte());
                     Conferir("rolagem com um pedaço escolhido aumenta o pedaço (60x40 → 71x48)",
                         v.TesteRecorte != null && v.TesteRecorte.W == 71 &&
-                        v.TesteRecorte.H == 48 && !Igual(ImagemDoRecorte(), comPecaFle));
+                        v.TesteRecorte.H == 48 && !Igual(ImagemDoRecorte(), comPecaRolagem));
                     v.TesteTecla(Keys.Z | Keys.Control);
                     Conferir("um desfazer volta todas as rolagens seguidas",
-                        v.TesteRecorte == null && Igual(ImagemDoRecorte(), comPecaFle));
+                        v.TesteRecorte == null && Igual(ImagemDoRecorte(), comPecaRolagem));
                     // e com um texto escolhido aumenta a letra
                     v.TesteEscolher(Ferramenta.Mover);
                     Mexer(new Point(165, 445), new Point(165, 445));
-                    var comTextoFle = ImagemDoRecorte();
+                    var comTextoRolagem = ImagemDoRecorte();
                     v.TesteRolagem(2, Point.Empty);
                     v.TesteRolagem(1, Point.Empty);
                     Conferir("rolagem com um texto escolhido aumenta a letra",
-                        !Igual(ImagemDoRecorte(), comTextoFle));
+                        !Igual(ImagemDoRecorte(), comTextoRolagem));
                     v.TesteTecla(Keys.Z | Keys.Control);
                     Conferir("um desfazer volta a letra ao que era",
-                        Igual(ImagemDoRecorte(), comTextoFle));
+                        Igual(ImagemDoRecorte(), comTextoRolagem));
                     v.TesteEscolher(Ferramenta.Mover);
                     Mexer(new Point(350, 560), new Point(390, 590));
                     Dizer($"área depois de mover {v.TesteArea}");
