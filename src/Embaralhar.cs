@@ -331,10 +331,10 @@ namespace PrintDude
             if (a.Length == 0 || (a.Length <= 2 && lida.Any(char.IsDigit)) || (a.Length <= 5 && a.All(char.IsUpper) && b.All(char.IsUpper) && a.Length > 1)
                 || a.Length < 0.6 * lida.Count(c => !char.IsWhiteSpace(c)))
                 return 0;
-            double lida_ = Parece(a, existe), d = Parece(b, existe) - lida_;
+            double pareceLida = Parece(a, existe), d = Parece(b, existe) - pareceLida;
             // Against: only when the word as read looks like Portuguese itself (a password or a code
             // looks like nothing either way).
-            if (d < 0 && lida_ < 0.6) return 0;
+            if (d < 0 && pareceLida < 0.6) return 0;
             return d * Math.Min(1, Math.Sqrt(a.Length) / 2.5);
         }
 
