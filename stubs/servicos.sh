@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts, when not yet up, what the cloud jobs need on this machine: the real Firebase Auth
+# Starts, when not yet up, what the cloud part of PrintDude needs on this machine: the real Firebase Auth
 # emulator (npm firebase-tools, 127.0.0.1:9099) and the stand-in server of stubs/nuvem (Firestore
 # 127.0.0.1:8181, Storage 127.0.0.1:9198, the site at PRINTDUDE_SITE). Logs and data go to
 # .servicos/. Waits until all of them answer.
