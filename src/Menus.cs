@@ -27,6 +27,12 @@ namespace PrintDude {
       FonteCaixa = new Font("Segoe UI", 10.5f), FonteNota = new Font("Segoe UI", 8.5f), FonteBotao = new Font("Segoe UI", 9);
 
     /// <summary>
+    /// Mono keeps a dropdown closed by a key or by code as the active menu until the next click,
+    /// which a disposed one would break: there Senha and Cores leave theirs to the collector.
+    /// </summary>
+    static readonly bool NoMono = Type.GetType("Mono.Runtime") != null;
+
+    /// <summary>
     /// Every size is multiplied by esc so menus scale with the screen; with esc = 1.5 the image
     /// margin is 66 x 33 px.
     /// </summary>
@@ -100,9 +106,7 @@ namespace PrintDude {
         // dropdown itself) reports null, meaning cancel.
         if (!feito) { feito = true; pronto(e.CloseReason == ToolStripDropDownCloseReason.Keyboard ? null : caixa.Text); }
         // Disposal is deferred because the dropdown is still inside its own Closed event here.
-        // Mono keeps a dropdown closed by Enter or Esc as the active menu until the next click,
-        // which a disposed one would break: there it is left to the collector.
-        if (Type.GetType("Mono.Runtime") == null) BeginDispose(dd);
+        if (!NoMono) BeginDispose(dd);
       };
       ToolStripControlHost host = new ToolStripControlHost(corpo) {
         Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = true,
@@ -261,9 +265,7 @@ namespace PrintDude {
       grade.SetColumnSpan(mais, 4);
       ToolStripControlHost host = new ToolStripControlHost(grade) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = true };
       dd.Items.Add(host);
-      // As in Senha: under Mono a dropdown closed by a click on a colour stays the active menu, and
-      // a disposed one would break the next click, so there it is left to the collector.
-      dd.Closed += delegate { if (Type.GetType("Mono.Runtime") == null) BeginDispose(dd); };
+      dd.Closed += delegate { if (!NoMono) BeginDispose(dd); };
       Mostrar(dd, botao);
     }
 
